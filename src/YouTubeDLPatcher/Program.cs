@@ -60,7 +60,7 @@ namespace YouTubeDLPatcher
 
 
             Console.WriteLine("Downloading latest path locations...");
-            Uri uri = new Uri("https://files.example/KC-Media/master/paths.txt");
+            Uri uri = new Uri(System.Configuration.ConfigurationManager.AppSettings["PathsUrl"]);
             using (var client = new WebClient())
             {
                 try
@@ -194,8 +194,8 @@ namespace YouTubeDLPatcher
                 backupFile(path, backupPath);
             }
             Console.WriteLine("Downloading latest version of youtube-dl");
-            Uri url = new Uri(@"https://yt-dl.org/latest/youtube-dl.exe");
-            if (temp) {  url = new Uri(@"https://files.example/KC-Media/raw/master/youtube-dl.exe"); }
+            Uri url = new Uri(System.Configuration.ConfigurationManager.AppSettings["YouTubeDLUrl"]);
+            if (temp) {  url = new Uri(System.Configuration.ConfigurationManager.AppSettings["MirrorYouTubeDLUrl"]); }
             using (WebClient Client = new WebClient())
             {
                 Client.DownloadFile(url, Path.Combine(path, "youtube-dl.exe"));
