@@ -181,6 +181,7 @@ namespace YouTubeDLPatcher
         {
             string backupPath = Path.Combine(path, "backup");
             Console.WriteLine("Detected path = " + path);
+            bool backedUp = File.Exists(Path.Combine(path, "youtube-dl.exe"));
             if (!Directory.Exists(backupPath))
             {
                 // backup folder doesn't exist, make a new one
@@ -198,7 +199,16 @@ namespace YouTubeDLPatcher
             if (temp) {  url = new Uri(System.Configuration.ConfigurationManager.AppSettings["MirrorYouTubeDLUrl"]); }
             using (WebClient Client = new WebClient())
             {
-                Client.DownloadFile(url, Path.Combine(path, "youtube-dl.exe"));
+                try
+                {
+                    Client.DownloadFile(url, Path.Combine(path, "youtube-dl.exe"));
+                }
+                catch
+                {
+                    // download failed, put the backed up youtube-dl back
+                    if (backedUp) { File.Copy(Path.Combine(backupPath, "youtube-dl.exe"), Path.Combine(path, "youtube-dl.exe"), true); }
+                    throw;
+                }
             }
         }
 

@@ -49,6 +49,8 @@ namespace YouTubeDLPatcher.Tests
             File.WriteAllText(Path.Combine(root, "host", path), text);
         }
 
+        public void Unserve(string path) => File.Delete(Path.Combine(root, "host", path));
+
         // A key of HKEY_LOCAL_MACHINE with one string value, laid out as Mono keeps it.
         public void Key(string key, string name, string value)
         {

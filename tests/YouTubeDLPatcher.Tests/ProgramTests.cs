@@ -24,6 +24,10 @@ namespace YouTubeDLPatcher.Tests
 
             Assert.Contains("Backed up existing youtube-dl into backup folder", patcher.Run());
             Assert.Equal("official", patcher.Read(folder + "/backup/youtube-dl.exe"));
+
+            patcher.Unserve("official/youtube-dl.exe");
+            Assert.DoesNotContain("SUCCESS", patcher.Run());
+            Assert.Equal("official", patcher.Read(folder + "/youtube-dl.exe"));
         }
 
         [Fact]
