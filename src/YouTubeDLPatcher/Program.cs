@@ -6,7 +6,7 @@ namespace YouTubeDLPatcher
 {
     class Program
     {
-        static bool temp = false;
+        static bool useMirror = false;
         static void Main(string[] args)
         {
             double ver = 2;
@@ -80,7 +80,7 @@ namespace YouTubeDLPatcher
             {
                 if (System.Linq.Enumerable.ToArray(File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")))[0] == "true") 
                 {
-                    temp = true;
+                    useMirror = true;
                 }
             }
 
@@ -135,7 +135,7 @@ namespace YouTubeDLPatcher
             {
                 String[] path = System.Linq.Enumerable.ToArray(File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")));
                 if (path[0] == "true") {
-                    temp = true;
+                    useMirror = true;
                 }
 
                 for (int i = 1; i < path.Length; i++) 
@@ -196,7 +196,7 @@ namespace YouTubeDLPatcher
             }
             Console.WriteLine("Downloading latest version of youtube-dl");
             Uri url = new Uri(System.Configuration.ConfigurationManager.AppSettings["YouTubeDLUrl"]);
-            if (temp) {  url = new Uri(System.Configuration.ConfigurationManager.AppSettings["MirrorYouTubeDLUrl"]); }
+            if (useMirror) {  url = new Uri(System.Configuration.ConfigurationManager.AppSettings["MirrorYouTubeDLUrl"]); }
             using (WebClient Client = new WebClient())
             {
                 try
