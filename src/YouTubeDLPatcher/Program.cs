@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.IO;
+using System.Linq;
 
 namespace YouTubeDLPatcher
 {
@@ -78,7 +79,7 @@ namespace YouTubeDLPatcher
 
             if (online) 
             {
-                if (System.Linq.Enumerable.ToArray(File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")))[0] == "true") 
+                if (File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")).ToArray()[0] == "true") 
                 {
                     useMirror = true;
                 }
@@ -133,7 +134,7 @@ namespace YouTubeDLPatcher
 
             if (online) 
             {
-                String[] path = System.Linq.Enumerable.ToArray(File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")));
+                String[] path = File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")).ToArray();
                 if (path[0] == "true") {
                     useMirror = true;
                 }
