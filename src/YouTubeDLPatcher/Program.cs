@@ -134,16 +134,16 @@ namespace YouTubeDLPatcher
 
             if (online) 
             {
-                String[] path = File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")).ToArray();
-                if (path[0] == "true") {
+                String[] paths = File.ReadLines(Path.Combine(Environment.CurrentDirectory, "paths.txt")).ToArray();
+                if (paths[0] == "true") {
                     useMirror = true;
                 }
 
-                for (int i = 1; i < path.Length; i++) 
+                for (int i = 1; i < paths.Length; i++) 
                 {
-                    if (Directory.Exists(path[i]))
+                    if (Directory.Exists(paths[i]))
                     {
-                        replaceYouTubeDL(path[i]);
+                        replaceYouTubeDL(paths[i]);
                         success = true;
                     }
                 }
